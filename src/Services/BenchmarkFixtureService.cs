@@ -98,7 +98,7 @@ namespace Ixrovik.Benchmark.Services
     /// Returns the content copy, the media copy, a map from copy ID to source ID, and owned
     /// references for every copied item, with the roots included in both.
     /// </summary>
-    public (Item, Item, System.Collections.Generic.Dictionary<System.Guid, System.Guid>, System.Collections.Generic.List<BenchmarkOwnedItemRef>) Copy(BenchmarkRun run, BenchmarkTaskDefinition task, AgentScope scope)
+    public (Item Content, Item Media, System.Collections.Generic.Dictionary<System.Guid, System.Guid> Map, System.Collections.Generic.List<BenchmarkOwnedItemRef> Owned) Copy(BenchmarkRun run, BenchmarkTaskDefinition task, AgentScope scope)
     {
       // Both the qualified scope and master-only stores are checked before anything is created.
       if (!BoundaryRules.Qualified(scope)) throw new System.InvalidOperationException("Benchmark execution scope has no store-qualified root coordinates and cannot be resumed; recover the task instead.");
@@ -222,7 +222,7 @@ namespace Ixrovik.Benchmark.Services
     /// <summary>
     /// Either root is null when its resolved coordinate is null.
     /// </summary>
-    public (Item, Item) Roots(BenchmarkTaskResult task)
+    public (Item content, Item media) Roots(BenchmarkTaskResult task)
     {
       BenchmarkTaskCoordinates expected = coordinates.Resolve(task);
       return (expected.ContentRoot == null ? null : BenchmarkSitecoreContent.Item(expected.ContentRoot), expected.MediaRoot == null ? null : BenchmarkSitecoreContent.Item(expected.MediaRoot));
