@@ -37,7 +37,6 @@ namespace Ixrovik.Models
 
     public sealed class AgentMessage
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
         public int MessageIndex { get; set; }
         public string Role { get; set; }
         public string Content { get; set; }

@@ -1,3 +1,4 @@
+-- The AI-agent platform stand-in's create script for its edit history, run by the site at start.
 IF OBJECT_ID(N'[dbo].[Ixrovik.EditOperations]', N'U') IS NULL
 CREATE TABLE [dbo].[Ixrovik.EditOperations] (
     [Id] nvarchar(200) NOT NULL PRIMARY KEY,

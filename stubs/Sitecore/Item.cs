@@ -196,7 +196,6 @@ namespace Sitecore.Data.Items
         internal ChildList(List<Item> items) { this.items = items; }
         public int Count => items.Count;
         public Item this[string name] => items.FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
-        public Item this[int index] => items[index];
         public IEnumerator<Item> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -67,7 +67,6 @@ namespace Sitecore.Links
             var ids = item.Fields.SelectMany(f => System.Text.RegularExpressions.Regex.Matches(f.Value ?? "", "[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}").Cast<System.Text.RegularExpressions.Match>()).Select(m => Guid.Parse(m.Value)).Distinct().ToArray();
             lock (references) references[item.ID.Guid] = ids;
         }
-        public Guid[] GetReferences(Guid itemId) { lock (references) return references.TryGetValue(itemId, out var ids) ? ids : new Guid[0]; }
     }
 }
 
@@ -79,9 +78,6 @@ namespace Sitecore.Data
         public ID(string text) : this(System.Guid.Parse(text)) { }
         public Guid Guid { get; }
         public static ID NewID => new ID(System.Guid.NewGuid());
-        public static ID Null => new ID(System.Guid.Empty);
-        public bool IsNull => Guid == System.Guid.Empty;
-        public static ID Parse(string text) => new ID(text);
         public static bool IsID(string text) => System.Guid.TryParse(text, out _);
         public bool Equals(ID other) => !(other is null) && other.Guid == Guid;
         public override bool Equals(object obj) => Equals(obj as ID);
@@ -102,7 +98,6 @@ namespace Sitecore.Data
         private Version(int number) { Number = number; }
         public int Number { get; }
         public static readonly Version Latest = new Version(0);
-        public static readonly Version First = new Version(1);
         public static Version Parse(string text) => new Version(int.Parse(text, System.Globalization.CultureInfo.InvariantCulture));
         public static Version Parse(int number) => new Version(number);
         public override string ToString() => Number.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -140,7 +135,7 @@ namespace Sitecore.Configuration
         public static void Load(XElement configuration)
         {
             lock (values) foreach (var setting in configuration.Descendants("setting").Where(e => e.Attribute("name") != null))
-                values[(string)setting.Attribute("name")] = (string)setting.Attribute("value") ?? (string)setting.Element("patch:attribute") ?? setting.Value;
+                values[(string)setting.Attribute("name")] = (string)setting.Attribute("value") ?? setting.Value;
         }
         public static void Set(string name, string value) { lock (values) { if (value == null) values.Remove(name); else values[name] = value; } }
         public static string GetSetting(string name) => GetSetting(name, "");

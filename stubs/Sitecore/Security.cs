@@ -45,7 +45,6 @@ namespace Sitecore.Security.Accounts
             return new User(name);
         }
         public bool IsAdministrator { get { lock (AccountStore.Users) return AccountStore.Users.TryGetValue(Name, out var u) && u.Administrator; } }
-        public bool IsAuthenticated => Exists(Name);
         public UserRoles Roles => new UserRoles(Name);
     }
 

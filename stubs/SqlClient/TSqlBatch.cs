@@ -243,7 +243,6 @@ namespace System.Data.SqlClient
                 if (transaction != null) c.Transaction = transaction;
                 foreach (var p in parameters) c.Parameters.Add(new SqliteParameter(p.Key, Bind(p.Value)));
                 var set = new Run_();
-                if (Environment.GetEnvironmentVariable("IXROVIK_SQL_TRACE") != null) Console.Error.WriteLine("SQL: " + sql);
                 if (!returns) { set.Affected = c.ExecuteNonQuery(); return set; }
                 using (var r = c.ExecuteReader())
                 {
@@ -350,7 +349,6 @@ namespace System.Data.SqlClient
 
         private static string TableName(string name)
         {
-            var parts = name.Split('.').ToList();
             var joined = name.Replace("[dbo].", "").Replace("dbo.", "");
             return joined.Trim('[', ']');
         }
