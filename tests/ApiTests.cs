@@ -66,6 +66,9 @@ namespace Ixrovik.Benchmark.Tests
             var rollback = run["Tasks"].Single(t => (string)t["TaskKey"] == "selective-rollback");
             Assert.True((decimal)rollback["Correctness"] > 0 && (decimal)rollback["Correctness"] < (decimal)rollback["CorrectnessMax"]);
             Assert.Equal(1, (int)rollback["Nudges"]);
+            var baseline = JObject.Parse((string)run["Tasks"].Single(t => (string)t["TaskKey"] == "hero-crop")["BaselineJson"]);
+            var media = (string)baseline["Items"].Single(i => (string)i["RelativePath"] == "@media/hero")["Id"];
+            Assert.Contains(media.ToUpperInvariant(), (string)baseline["Items"].Single(i => (string)i["RelativePath"] == ".")["Versions"][0]["Fields"]["Image"]);
             Assert.Equal(HttpStatusCode.BadRequest, (await host.Post("start", "{\"ModelItemId\":\"" + HostFixture.PricedModel + "\",\"RunCount\":0}")).Status);
             Assert.Equal(HttpStatusCode.Conflict, (await host.Post("start", "{\"ModelItemId\":\"" + HostFixture.UnpricedModel + "\"}")).Status);
         }

@@ -19,6 +19,7 @@ namespace Ixrovik.Benchmark.Tests
             Assert.Contains(BenchmarkIds.RunnerUser, Ixrovik.Modules.ModuleRegistry.ServiceAccounts);
             Assert.NotNull(RouteTable.Routes["ixrovik.benchmark"]);
             Assert.Empty(await site.Get<BenchmarkSqlStore>().GetMissingTablesAsync());
+            Assert.True(site.Get<BenchmarkEnvironmentService>().Prepared());
         }
 
         [Fact]

@@ -27,6 +27,7 @@ namespace Ixrovik.Benchmark.Tests
             Settings.Set("Ixrovik.Benchmark.ShutdownConfirmTimeoutSeconds", "1");
             Runtime.Services.GetRequiredService<Ixrovik.Operations.EditOperationSqlStore>().EnsureTable();
             Runtime.Initialize();
+            Get<BenchmarkEnvironmentService>().Prepare();
             // The worker stays off in this process: the started site runs whole benchmarks.
             System.Threading.Thread.Sleep(1500);
             Get<BenchmarkRunService>().Dispose();

@@ -26,6 +26,14 @@ namespace Sitecore.Hosting
         /// <summary>Reads every include file, builds the container from their configurators and loads the item files into master.</summary>
         public SiteRuntime(IEnumerable<string> includeFiles, IEnumerable<string> itemFiles, Action<IServiceCollection> extra = null)
         {
+            // Outside ASP.NET no Web.config names the role provider, so it is registered here.
+            if (!System.Web.Hosting.HostingEnvironment.IsHosted && !System.Web.Security.Roles.Enabled)
+            {
+                System.Web.Security.Roles.Enabled = true;
+                var roles = (System.Web.Configuration.RoleManagerSection)System.Web.Configuration.WebConfigurationManager.GetSection("system.web/roleManager");
+                roles.DefaultProvider = "sitecore"; roles.Providers.Clear();
+                roles.Providers.Add(new System.Configuration.ProviderSettings("sitecore", typeof(Security.SitecoreRoleProvider).AssemblyQualifiedName));
+            }
             includes = includeFiles.Select(f => XElement.Load(f)).ToList();
             foreach (var include in includes) Settings.Load(include);
             var services = new ServiceCollection();
