@@ -178,6 +178,19 @@ namespace Ixrovik.Benchmark.Tests
         }
 
         [Fact]
+        public void Request_outcomes_and_budget_stops_follow_pricing()
+        {
+            Assert.Equal(TaskStatus.Cancelled, BenchmarkRequestOutcome.Classify("Error", "Closed"));
+            Assert.Equal(TaskStatus.Failed, BenchmarkRequestOutcome.Classify("completed", "error"));
+            Assert.Equal(TaskStatus.Completed, BenchmarkRequestOutcome.Classify(null, null));
+            Assert.Equal(9m, BenchmarkBudgetPolicy.CostLimit(true, 10m, 0.9m));
+            Assert.Null(BenchmarkBudgetPolicy.CostLimit(false, 10m, 0.9m));
+            Assert.Null(BenchmarkBudgetPolicy.TokenLimitReason(true, 500, 10));
+            Assert.Null(BenchmarkBudgetPolicy.TokenLimitReason(false, 9, 10));
+            Assert.Contains("fallback token limit reached (10 / 10)", BenchmarkBudgetPolicy.TokenLimitReason(false, 10, 10));
+        }
+
+        [Fact]
         public void Manifest_drift_names_the_changed_paths()
         {
             var recorded = new ExperimentManifest { Tasks = { new BenchmarkTaskDefinition { Key = "a", Prompt = "p", Seed = 1 } } };

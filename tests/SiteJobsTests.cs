@@ -115,6 +115,20 @@ namespace Ixrovik.Benchmark.Tests
         }
 
         [Fact]
+        public async Task The_judge_grades_with_the_configured_model_and_refuses_a_changed_one()
+        {
+            var item = Factory.GetDatabase("master").GetItem(new Sitecore.Data.ID(Guid.Parse(HostFixture.PricedModel)));
+            var judge = new Newtonsoft.Json.Linq.JObject { ["id"] = item.ID.Guid, ["seed"] = 7, ["configFingerprint"] = Fingerprint.Hash(site.Get<BenchmarkFingerprintService>().ModelConfiguration(item)) };
+            var check = Newtonsoft.Json.Linq.JObject.Parse("{\"rubric\":\"Has a title?\"}");
+            var service = new BenchmarkJudgeService(judge, site.Get<Ixrovik.Ai.Clients.AiProviderSource>());
+            var evaluation = await service.EvaluateAsync(check, Newtonsoft.Json.Linq.JArray.Parse("[{\"final\":\"A title\"},{\"final\":\"\"}]"));
+            Assert.Equal(0.5m, evaluation.Fraction);
+            Assert.True(service.Cost > 0m && service.CostKnown);
+            judge["configFingerprint"] = "changed";
+            Assert.Equal("Judge configuration changed.", (await Assert.ThrowsAsync<InvalidOperationException>(() => new BenchmarkJudgeService(judge, null).EvaluateAsync(check, new Newtonsoft.Json.Linq.JArray()))).Message);
+        }
+
+        [Fact]
         public async Task Shutdown_is_confirmed_once_the_execution_lease_drains_and_unconfirmed_while_it_is_held()
         {
             var agents = site.Get<IAgentRepository>();
