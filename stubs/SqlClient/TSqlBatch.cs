@@ -18,7 +18,7 @@ namespace System.Data.SqlClient
 {
     internal sealed class TSqlBatch
     {
-        internal class ResultSet { public List<string> Names = new List<string>(); public List<object[]> Rows = new List<object[]>(); }
+        internal sealed class ResultSet { public List<string> Names = new List<string>(); public List<object[]> Rows = new List<object[]>(); public int Affected; }
         internal sealed class Result { public int Affected; public ResultSet Rows; }
         private sealed class Token { public char Kind; public string Text; public string Upper => Text.ToUpperInvariant(); public override string ToString() => Text; }
         private sealed class ThrowSignal : Exception { public ThrowSignal(SqlException e) : base(e.Message, e) { } }
@@ -231,9 +231,7 @@ namespace System.Data.SqlClient
             if (returns && result.Rows == null) result.Rows = set;
         }
 
-        private sealed class Run_ : ResultSet { public int Affected; }
-
-        private Run_ Run(List<Token> s, bool returns)
+        private ResultSet Run(List<Token> s, bool returns)
         {
             var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             var sql = Translate(s, parameters);
@@ -242,7 +240,7 @@ namespace System.Data.SqlClient
                 c.CommandText = sql;
                 if (transaction != null) c.Transaction = transaction;
                 foreach (var p in parameters) c.Parameters.Add(new SqliteParameter(p.Key, Bind(p.Value)));
-                var set = new Run_();
+                var set = new ResultSet();
                 if (!returns) { set.Affected = c.ExecuteNonQuery(); return set; }
                 using (var r = c.ExecuteReader())
                 {
