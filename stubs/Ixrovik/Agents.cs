@@ -112,14 +112,12 @@ namespace Ixrovik.Agents
         public long OutputTokens { get; set; }
         public long CachedInputTokens { get; set; }
         public long CacheWriteTokens { get; set; }
-        public long DurationMs { get; set; }
     }
 
     public sealed class AgentRequestUsage
     {
         public Guid RequestId { get; set; }
         public string Status { get; set; }
-        public DateTime StartedAt { get; set; }
         public DateTime? CompletedAt { get; set; }
         public long Revision { get; set; }
         public long ToolDurationMs { get; set; }
@@ -233,7 +231,7 @@ namespace Ixrovik.Agents
                     stored.Messages.Add(new AgentMessage { MessageIndex = stored.Messages.Count, Role = "assistant", Content = answer, RequestId = request.RequestId });
                     stored.TotalInputTokens += attempt.InputTokens; stored.TotalOutputTokens += attempt.OutputTokens; stored.TotalCost += attempt.Cost ?? 0m;
                     stored.Status = AgentChatStatus.Idle;
-                    agents.Usage[request.AgentId].Add(new AgentRequestUsage { RequestId = request.RequestId, Status = "completed", StartedAt = DateTime.UtcNow, CompletedAt = DateTime.UtcNow, Revision = 1, ProviderDurationMs = 1, Attempts = new List<AgentAttempt> { attempt } });
+                    agents.Usage[request.AgentId].Add(new AgentRequestUsage { RequestId = request.RequestId, Status = "completed", CompletedAt = DateTime.UtcNow, Revision = 1, ProviderDurationMs = 1, Attempts = new List<AgentAttempt> { attempt } });
                     return true;
                 });
             }

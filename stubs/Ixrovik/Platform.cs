@@ -93,13 +93,13 @@ namespace Ixrovik.Users
 
 namespace Ixrovik.Export
 {
-    public sealed class ExportItemCoordinate { public string Place { get; set; } public Guid ItemId { get; set; } }
+    public sealed class ExportItemCoordinate { public string Place { get; set; } }
     public interface IItemExportFilter { bool ShouldSkipItem(ExportItemCoordinate item); }
 }
 
 namespace Ixrovik.Triggers
 {
-    public sealed class TriggerEventData { public string ItemPath { get; set; } public string UserId { get; set; } public Guid ItemId { get; set; } }
+    public sealed class TriggerEventData { public string ItemPath { get; set; } public string UserId { get; set; } }
     public interface IAgentTriggerEventFilter { bool ShouldFire(string name, TriggerEventData data); }
 }
 
@@ -117,12 +117,11 @@ namespace Ixrovik.Content
         public Guid Id { get; set; }
         public string LanguageName { get; set; }
         public int Version { get; set; }
-        public string Path { get; set; }
     }
 
     public static class ContentDescriptors
     {
-        public static ContentDescriptor From(Item item) => item == null ? null : new ContentDescriptor { StoreId = SitecoreStoreIdentity.FromDatabaseName(item.Database.Name), Id = item.ID.Guid, LanguageName = item.Language.Name, Version = item.Version.Number, Path = item.Paths.FullPath };
+        public static ContentDescriptor From(Item item) => item == null ? null : new ContentDescriptor { StoreId = SitecoreStoreIdentity.FromDatabaseName(item.Database.Name), Id = item.ID.Guid, LanguageName = item.Language.Name, Version = item.Version.Number };
     }
 
     public sealed class ContentItemAddress { public ContentItemAddress(string store, Guid id) { Store = store; Id = id; } public string Store { get; } public Guid Id { get; } }
