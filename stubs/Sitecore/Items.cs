@@ -185,9 +185,9 @@ namespace Sitecore.Data
                     foreach (var field in fields?.Properties() ?? Enumerable.Empty<Newtonsoft.Json.Linq.JProperty>())
                     {
                         var definition = definitions.FirstOrDefault(d => string.Equals(d.Name, field.Name, StringComparison.OrdinalIgnoreCase));
-                        var id = definition?.Id ?? (field.Name == "__Base template" ? FieldIDs.BaseTemplate.Guid : Database.NameId(field.Name));
+                        var id = definition?.Id ?? Database.NameId(field.Name);
                         var value = field.Value.Type == Newtonsoft.Json.Linq.JTokenType.String ? (string)field.Value : field.Value.ToString(Newtonsoft.Json.Formatting.None);
-                        if (definition?.Shared == true || id == FieldIDs.BaseTemplate.Guid) data.Shared[id] = value; else version[id] = value;
+                        if (definition?.Shared == true) data.Shared[id] = value; else version[id] = value;
                     }
                 }
                 lock (database.Sync)
