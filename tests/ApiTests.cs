@@ -118,6 +118,7 @@ namespace Ixrovik.Benchmark.Tests
         {
             var id = (string)(await host.RunToEnd())["Run"]["RunId"];
             Assert.True((bool)(await host.Post("deleteRun", "{\"RunId\":\"" + id + "\"}")).Body["Deleted"]);
+            Assert.Empty((await host.Get("run?runId=" + id)).Body["Tasks"]);
             Assert.Equal(HttpStatusCode.Conflict, (await host.Post("deleteRun", "{\"RunId\":\"" + id + "\"}")).Status);
         }
 

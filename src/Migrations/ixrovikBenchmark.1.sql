@@ -51,7 +51,7 @@ CREATE TABLE [dbo].[Ixrovik.Benchmark.Runs] (
 );
 CREATE TABLE [dbo].[Ixrovik.Benchmark.TaskResults] (
     [TaskResultId] uniqueidentifier NOT NULL PRIMARY KEY,
-    [RunId] uniqueidentifier NOT NULL,
+    [RunId] uniqueidentifier NOT NULL CONSTRAINT [FK_Ixrovik.Benchmark.TaskResults_Runs] REFERENCES [dbo].[Ixrovik.Benchmark.Runs] ([RunId]) ON DELETE CASCADE,
     [TaskKey] nvarchar(max) NULL,
     [TaskTitle] nvarchar(max) NULL,
     [Category] nvarchar(max) NULL,

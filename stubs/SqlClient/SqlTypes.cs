@@ -2,7 +2,7 @@
  * Stand-in for the parts of System.Data and System.Data.SqlClient that the module and the
  * platform stand-in call. SQL Server can't run here: each batch is run, as written in T-SQL, on a
  * SQLite file (the connection string's Data Source) through Mono.Data.Sqlite; TSqlBatch does the
- * translation and carries SQL Server's meaning over (app locks, THROW, error 208, @@ROWCOUNT).
+ * translation and carries SQL Server's meaning over (app locks, THROW, error 208, @@ROWCOUNT, foreign keys).
  */
 extern alias sysdata;
 using System;
@@ -35,7 +35,7 @@ namespace System.Data.SqlClient
         {
             Inner = new SqliteConnection("Data Source=" + File + ";Version=3;Default Timeout=30;Journal Mode=WAL;");
             Inner.Open();
-            using (var pragma = Inner.CreateCommand()) { pragma.CommandText = "PRAGMA busy_timeout=30000;"; pragma.ExecuteNonQuery(); }
+            using (var pragma = Inner.CreateCommand()) { pragma.CommandText = "PRAGMA busy_timeout=30000; PRAGMA foreign_keys=ON;"; pragma.ExecuteNonQuery(); }
         }
         public Task OpenAsync() { Open(); return Task.CompletedTask; }
         public SqlCommand CreateCommand() => new SqlCommand { Connection = this };
