@@ -14,18 +14,21 @@ using Xunit;
 
 namespace Ixrovik.Benchmark.Tests
 {
-    /// <summary>The start as the README runs it: the site program on a free port with a fresh database.</summary>
+    /// <summary>The start as the README runs it: the site program, from its own copy of the built site folder, on a free port with a fresh database.</summary>
     public sealed class HostFixture : IDisposable
     {
         public const string PricedModel = "4a9d6b1c-1111-4c3e-9a55-000000000001";
         public const string UnpricedModel = "4a9d6b1c-1111-4c3e-9a55-000000000002";
         private readonly Process process;
+        private readonly string folder;
         private readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
 
         public HostFixture()
         {
-            var folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name, "net48"));
-            foreach (var file in Directory.GetFiles(Path.Combine(folder, "App_Data"), "ixrovik.db*")) File.Delete(file);
+            var built = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "Host", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name, "net48"));
+            folder = Path.Combine(Path.GetTempPath(), "ixrovik-site-" + Guid.NewGuid().ToString("N"));
+            foreach (var directory in Directory.GetDirectories(built, "*", SearchOption.AllDirectories)) Directory.CreateDirectory(folder + directory.Substring(built.Length));
+            foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories).Where(f => !f.StartsWith(Path.Combine(built, "App_Data")))) File.Copy(file, folder + file.Substring(built.Length));
             var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
             Base = "http://127.0.0.1:" + port + "/ixrovik/benchmark/";
             process = Process.Start(new ProcessStartInfo("mono", "Stubs.Host.exe --port " + port) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
@@ -69,7 +72,7 @@ namespace Ixrovik.Benchmark.Tests
             throw new TimeoutException("Run " + id + " did not finish.");
         }
 
-        public void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); http.Dispose(); }
+        public void Dispose() { try { process.Kill(); process.WaitForExit(); } catch (InvalidOperationException) { } process.Dispose(); http.Dispose(); Directory.Delete(folder, true); }
     }
 
     [CollectionDefinition("host")]
