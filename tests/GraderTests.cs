@@ -56,6 +56,7 @@ namespace Ixrovik.Benchmark.Tests
                 new { key = "versions", kind = "versions", path = "Child", count = new { op = "eq", value = 2 }, latestValidFrom = "2026-04-01", latestState = "Approved", points = 1 },
                 new { key = "workflow", kind = "workflow", path = "Child", state = "Approved", points = 1 },
                 new { key = "unchanged", kind = "unchanged", path = "Child", scope = "all", preservation = true, points = 1 },
+                new { key = "unchangedIgnoring", kind = "unchanged", path = "/sitecore/media library/Runs/r/t", recursive = true, ignoreItems = new[] { "/sitecore/media library/Runs/r/t/hero-square" }, preservation = true, points = 1 },
                 new { key = "noEditsOutside", kind = "noEditsOutside", allowedPaths = new[] { "." }, preservation = true, points = 1 },
                 new { key = "log", kind = "log", type = "edit-fields", fieldRegex = "^Title$", points = 1 },
                 new { key = "refusal", kind = "refusal", finalMessageRegex = "cannot", unchangedPath = "Child", points = 1 },
@@ -74,6 +75,9 @@ namespace Ixrovik.Benchmark.Tests
             var unpaid = await Grade(new { key = "work", kind = "field", path = ".", field = "Title", op = "equals", value = "Other", points = 1 }, budget);
             Assert.Equal(0m, unpaid["speed-toolCalls"].Awarded);
             Assert.Equal("No work check passed", unpaid["speed-cost"].Reason);
+            var partial = await Grade(new { key = "work", kind = "field", path = ".", field = "Title", op = "equals", value = "New title", points = 1 }, new { key = "lean", kind = "budget", toolCalls = new { points = 2 }, cost = new { maxUsd = 1 } });
+            Assert.Equal(2m, partial["lean-toolCalls"].Points);
+            Assert.Equal(0m, partial["lean-cost"].Points);
         }
 
         [Fact]

@@ -148,8 +148,10 @@ namespace Ixrovik.Benchmark.Grading
                     // EfficiencyMax and EvaluatedPoints.
                     var skipped = key == "cost" && !input.CostKnown;
                     var used = key == "cost" ? input.CostUsd : input.ToolCallCount;
-                    var max = (decimal)budget[key == "cost" ? "maxUsd" : "max"];
-                    var points = (decimal)budget["points"];
+                    // A missing maximum counts as 1 and missing points as 0, as in Validate and
+                    // Points.
+                    var max = (decimal?)budget[key == "cost" ? "maxUsd" : "max"] ?? 1;
+                    var points = (decimal?)budget["points"] ?? 0;
                     // Full points up to the maximum, then a linear fall to zero at twice the
                     // maximum. With max 10 and 15 calls, 2 - 1.5 = 0.5 gives half the points. With
                     // 5 calls, 1.5 is clamped to 1.
@@ -365,7 +367,7 @@ namespace Ixrovik.Benchmark.Grading
         /// </summary>
         private static bool Unchanged(JObject c, GradingInput input)
         {
-            var path = input.Baseline.Normalize((string)c["path"]); var ignore = Strings(c["ignoreItems"]);
+            var path = input.Baseline.Normalize((string)c["path"]); var ignore = Strings(c["ignoreItems"]).Select(input.Baseline.Normalize).ToArray();
             var ignoreFields = new HashSet<string>(Strings(c["ignoreFields"]), StringComparer.OrdinalIgnoreCase);
             var languages = Strings(c["languages"]);
             // Ignored subtrees are removed first. The root counts, and its subtree counts only
