@@ -69,6 +69,7 @@ namespace Ixrovik.Benchmark.Tests
             var baseline = JObject.Parse((string)run["Tasks"].Single(t => (string)t["TaskKey"] == "hero-crop")["BaselineJson"]);
             var media = (string)baseline["Items"].Single(i => (string)i["RelativePath"] == "@media/hero")["Id"];
             Assert.Contains(media.ToUpperInvariant(), (string)baseline["Items"].Single(i => (string)i["RelativePath"] == ".")["Versions"][0]["Fields"]["Image"]);
+            Assert.All(new[] { "Summary", "__Valid from" }, field => Assert.Equal(JTokenType.Null, baseline["Items"].Single(i => (string)i["RelativePath"] == ".")["Versions"][0]["Fields"][field].Type));
             Assert.Equal(HttpStatusCode.BadRequest, (await host.Post("start", "{\"ModelItemId\":\"" + HostFixture.PricedModel + "\",\"RunCount\":0}")).Status);
             Assert.Equal(HttpStatusCode.Conflict, (await host.Post("start", "{\"ModelItemId\":\"" + HostFixture.UnpricedModel + "\"}")).Status);
         }

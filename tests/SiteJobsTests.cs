@@ -38,8 +38,13 @@ namespace Ixrovik.Benchmark.Tests
                 Settings.Set("Ixrovik.Benchmark.MaintenanceJob.Enabled", "false");
                 try { job.Run(); } finally { Settings.Set("Ixrovik.Benchmark.MaintenanceJob.Enabled", null); }
                 Assert.Equal(RunStatus.NeedsRecovery, (await store.GetRunAsync(task.Run.RunId)).Status);
-                job.Run();
+                var profiles = new[] { task.Run.RunId, Guid.NewGuid() }.Select(id => BenchmarkIds.ProfileRunsPath + "/" + id.ToString("N")).ToArray();
+                using (new SecurityDisabler()) foreach (var profile in profiles) BenchmarkEnvironmentService.EnsureFolder(profile);
+                // Another run is Running while recovery deletes the profiles, as when it claims the queue once this run fails.
+                await store.MarkRunAsync(task.Run.RunId, RunStatus.Completed);
+                using (new ArmedTask(site)) { await store.MarkRunAsync(task.Run.RunId, RunStatus.NeedsRecovery); job.Run(); }
                 Assert.Equal(RunStatus.Failed, (await store.GetRunAsync(task.Run.RunId)).Status);
+                using (new SecurityDisabler()) Assert.All(profiles, profile => Assert.Null(Factory.GetDatabase("master").GetItem(profile)));
             }
         }
 

@@ -124,10 +124,10 @@ namespace Ixrovik.Benchmark.Services
           Item destination = Master.GetItem(document.Item2.Paths.FullPath + original.Paths.FullPath.Substring(document.Item1.Paths.FullPath.Length));
           if (destination == null) throw new System.InvalidOperationException("Fixture copy incomplete."); pairs.Add((original, destination));
           // Sort order is written on every pair, the root included.
-          destination.Editing.BeginEdit(); destination["__Sortorder"] = original["__Sortorder"]; destination.Editing.EndEdit();
+          destination.Editing.BeginEdit(); destination["__Sortorder"] = original.Fields["__Sortorder"].GetValue(false, false); destination.Editing.EndEdit();
           // Workflow and validity fields are copied version by version in every language, after
           // the subtree copy exists.
-          foreach (Item version in original.Versions.GetVersions(true)) { var target = Master.GetItem(destination.ID, version.Language, version.Version); target.Editing.BeginEdit(); foreach (var name in new[] { "__Workflow", "__Workflow state", "__Default workflow", "__Valid from", "__Valid to" }) target[name] = version[name]; target.Editing.EndEdit(); }
+          foreach (Item version in original.Versions.GetVersions(true)) { var target = Master.GetItem(destination.ID, version.Language, version.Version); target.Editing.BeginEdit(); foreach (var name in new[] { "__Workflow", "__Workflow state", "__Default workflow", "__Valid from", "__Valid to" }) target[name] = version.Fields[name].GetValue(false, false); target.Editing.EndEdit(); }
         }
       // Rebinding receives every source and copy pair only after all field values are in place.
       new SitecoreSubtreeCopier(SitecoreStoreIdentity.FromDatabaseName(Master.Name), Master).RebindCopies(pairs);
@@ -208,8 +208,9 @@ namespace Ixrovik.Benchmark.Services
         while (target.Versions.Count < sourceVersion.Version.Number) target = target.Versions.AddVersion();
         target = Master.GetItem(copy.ID, sourceVersion.Language, sourceVersion.Version); sourceVersion.Fields.ReadAll(); target.Editing.BeginEdit();
         // Values are written by field ID and include __Sortorder, which SnapshotField alone would
-        // leave out.
-        foreach (var field in sourceVersion.Fields.Where(f => SnapshotField(f.Name) || f.Name == "__Sortorder")) target[field.ID] = field.Value;
+        // leave out. Only the version's own values are copied; a field without one is written as
+        // null, so the copy keeps following standard values like its source.
+        foreach (var field in sourceVersion.Fields.Where(f => SnapshotField(f.Name) || f.Name == "__Sortorder")) target[field.ID] = field.GetValue(false, false);
         target.Editing.EndEdit();
       }
       // Children are copied under the new root with their original names, which Copy's path lookup

@@ -248,7 +248,7 @@ namespace Ixrovik.Benchmark.Services
               run.CompletedAt = DateTime.UtcNow;
               ScoreAggregator.Aggregate(run, results, JsonConvert.DeserializeObject<ExperimentManifest>(run.ManifestJson));
               await store.CompleteRunAsync(run);
-              using (new SecurityDisabler()) BenchmarkFixtureService.Master.GetItem("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs/" + id.ToString("N"))?.Delete();
+              using (new SecurityDisabler()) using (new BenchmarkDefinitionWriteScope("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs/" + id.ToString("N"), true)) BenchmarkFixtureService.Master.GetItem("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs/" + id.ToString("N"))?.Delete();
             }
           }
           await orphanCleanup.RunAsync();

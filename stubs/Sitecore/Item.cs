@@ -67,7 +67,8 @@ namespace Sitecore.Data.Items
         private void Set(Guid field, string value)
         {
             if (pending == null) throw new InvalidOperationException("Item " + Paths.FullPath + " is not in editing mode.");
-            pending[field] = value ?? "";
+            // A null value leaves the version without a value of its own.
+            pending[field] = value;
         }
 
         internal void BeginEdit() { pending = pending ?? new Dictionary<Guid, string>(); }
