@@ -112,7 +112,7 @@ namespace Ixrovik.Benchmark.Services
                         if (lease == null) { locked = false; break; }
                         leases.Add(lease);
                     }
-                    if (locked) using (new SecurityDisabler()) using (new BenchmarkDefinitionWriteScope("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs/" + name, true)) { var item = BenchmarkFixtureService.Master.GetItem(new ID(profileId)); if (item != null) item.Delete(); }
+                    if (locked) using (new SecurityDisabler()) using (new BenchmarkDefinitionWriteScope(BenchmarkIds.ProfileRunsPath + "/" + name, true)) { var item = BenchmarkFixtureService.Master.GetItem(new ID(profileId)); if (item != null) item.Delete(); }
                 }
                 finally { foreach (var lease in leases) lease.Dispose(); }
             }

@@ -248,7 +248,8 @@ namespace Ixrovik.Benchmark.Services
               run.CompletedAt = DateTime.UtcNow;
               ScoreAggregator.Aggregate(run, results, JsonConvert.DeserializeObject<ExperimentManifest>(run.ManifestJson));
               await store.CompleteRunAsync(run);
-              using (new SecurityDisabler()) using (new BenchmarkDefinitionWriteScope("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs/" + id.ToString("N"), true)) BenchmarkFixtureService.Master.GetItem("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs/" + id.ToString("N"))?.Delete();
+              var profilePath = BenchmarkIds.ProfileRunsPath + "/" + id.ToString("N");
+              using (new SecurityDisabler()) using (new BenchmarkDefinitionWriteScope(profilePath, true)) BenchmarkFixtureService.Master.GetItem(profilePath)?.Delete();
             }
           }
           await orphanCleanup.RunAsync();
