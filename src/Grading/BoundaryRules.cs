@@ -41,7 +41,7 @@ namespace Ixrovik.Benchmark.Grading
         /// A null scope is never qualified; the coordinate version must be exactly 1 and both root
         /// stores must be qualified.
         /// </summary>
-        public static bool Qualified(AgentScope scope) => scope != null && scope.CoordinateVersion == 1 && BenchmarkStoreIdentity.IsQualifiedStore(scope.ContentRootStore) && BenchmarkStoreIdentity.IsQualifiedStore(scope.MediaRootStore);
+        public static bool Qualified(AgentScope scope) => scope != null && scope.CoordinateVersion == BenchmarkOwnedItemRef.CurrentCoordinateVersion && BenchmarkStoreIdentity.IsQualifiedStore(scope.ContentRootStore) && BenchmarkStoreIdentity.IsQualifiedStore(scope.MediaRootStore);
 
         /// <summary>
         /// The store must match the root that contains the path: a path under the content root is

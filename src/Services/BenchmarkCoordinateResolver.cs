@@ -49,7 +49,7 @@ namespace Ixrovik.Benchmark.Services
             if (task == null || task.ContentRootId == null || task.MediaRootId == null
                 || scope == null || scope.ContentRootId != task.ContentRootId.Value || scope.MediaRootId != task.MediaRootId.Value)
                 throw new InvalidOperationException("Task and scope must name the same allocated roots before ownership is recorded.");
-            task.CoordinateVersion = scope.CoordinateVersion = 1;
+            task.CoordinateVersion = scope.CoordinateVersion = BenchmarkOwnedItemRef.CurrentCoordinateVersion;
             task.ContentRootStore = scope.ContentRootStore = ServedStore;
             task.MediaRootStore = scope.MediaRootStore = ServedStore;
             task.CoordinateProvenance = scope.CoordinateProvenance = "recorded";
@@ -64,7 +64,7 @@ namespace Ixrovik.Benchmark.Services
 
         public void RecordOwnedItems(BenchmarkTaskResult task, IEnumerable<BenchmarkOwnedItemRef> refs)
         {
-            if (task == null || task.CoordinateVersion != 1) throw new InvalidOperationException("Owned items can only be recorded on a store-qualified task.");
+            if (task == null || task.CoordinateVersion != BenchmarkOwnedItemRef.CurrentCoordinateVersion) throw new InvalidOperationException("Owned items can only be recorded on a store-qualified task.");
             var list = (refs ?? Enumerable.Empty<BenchmarkOwnedItemRef>()).ToList();
             // A single reference that is null, unqualified or from another store fails the whole
             // call, and nothing on the task is changed.
@@ -94,7 +94,7 @@ namespace Ixrovik.Benchmark.Services
         public BenchmarkTaskCoordinates Resolve(BenchmarkTaskResult task)
         {
             if (task == null) throw new ArgumentNullException(nameof(task));
-            if (task.CoordinateVersion == 1)
+            if (task.CoordinateVersion == BenchmarkOwnedItemRef.CurrentCoordinateVersion)
             {
                 var content = Root(task, task.ContentRootId, task.ContentRootStore, "content");
                 var media = Root(task, task.MediaRootId, task.MediaRootStore, "media");
@@ -157,7 +157,7 @@ namespace Ixrovik.Benchmark.Services
             // A scope that belongs to another agent, or is already versioned, is left alone, but
             // the task is still backfilled.
             if (scope != null && (scope.AgentId != task.AgentId || scope.CoordinateVersion != null)) scope = null;
-            task.CoordinateVersion = 1;
+            task.CoordinateVersion = BenchmarkOwnedItemRef.CurrentCoordinateVersion;
             task.ContentRootStore = coordinates.ContentRoot?.Store;
             task.MediaRootStore = coordinates.MediaRoot?.Store;
             // Only the qualified references are written; OwnedItemIdsJson keeps its legacy list.
@@ -170,7 +170,7 @@ namespace Ixrovik.Benchmark.Services
             if (scope != null && coordinates.ContentRoot != null && coordinates.MediaRoot != null
                 && scope.ContentRootId == coordinates.ContentRoot.ItemId && scope.MediaRootId == coordinates.MediaRoot.ItemId)
             {
-                scope.CoordinateVersion = 1;
+                scope.CoordinateVersion = BenchmarkOwnedItemRef.CurrentCoordinateVersion;
                 scope.ContentRootStore = coordinates.ContentRoot.Store;
                 scope.MediaRootStore = coordinates.MediaRoot.Store;
                 scope.CoordinateProvenance = "operator-declared-legacy";
@@ -188,7 +188,7 @@ namespace Ixrovik.Benchmark.Services
             if (scope.CoordinateVersion == null)
                 // A legacy scope is consistent only with an equally legacy task.
                 return coordinates.Provenance == "operator-declared-legacy" ? null : "The task is store-qualified but its scope is not.";
-            if (scope.CoordinateVersion != 1) return "The scope uses an unsupported coordinate version.";
+            if (scope.CoordinateVersion != BenchmarkOwnedItemRef.CurrentCoordinateVersion) return "The scope uses an unsupported coordinate version.";
             // A root absent from the coordinates is not compared, so a task with only a media root
             // is checked on the media side only.
             if (coordinates.ContentRoot != null && (scope.ContentRootId != coordinates.ContentRoot.ItemId

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ixrovik.Agents.Execution;
 using Ixrovik.Benchmark.Grading;
+using Ixrovik.Benchmark.Models;
 using Ixrovik.Content;
 using Sitecore.Data.Items;
 
@@ -40,7 +41,7 @@ namespace Ixrovik.Benchmark.Services
             var agentId = context.AgentId.Value;
             var store = item?.Database == null ? null : SitecoreStoreIdentity.FromDatabaseName(item.Database.Name);
             var reason = BoundaryRules.Mutation(scope, store, item?.Paths.FullPath, destination, context.ToolName, changed, BenchmarkIds.Workflow.ToString("B"), BenchmarkIds.States.Select(s => s.ToString("B")));
-            var record = new MutationRecord { AgentId = agentId, Type = type, ItemId = item?.ID.Guid ?? Guid.Empty, CoordinateVersion = store == null ? (int?)null : 1, Store = store, ItemPath = item?.Paths.FullPath, DestinationPath = destination, ChangedFields = changed?.Keys.ToList() ?? new List<string>(), ToolCallId = context.ToolCallId, ToolName = context.ToolName, Allowed = reason == null, Reason = reason };
+            var record = new MutationRecord { AgentId = agentId, Type = type, ItemId = item?.ID.Guid ?? Guid.Empty, CoordinateVersion = store == null ? (int?)null : BenchmarkOwnedItemRef.CurrentCoordinateVersion, Store = store, ItemPath = item?.Paths.FullPath, DestinationPath = destination, ChangedFields = changed?.Keys.ToList() ?? new List<string>(), ToolCallId = context.ToolCallId, ToolName = context.ToolName, Allowed = reason == null, Reason = reason };
             BenchmarkScopeStore.Write(() => this.store.AppendMutationAsync(agentId, record));
             if (reason != null) throw new BenchmarkScopeViolationException(reason);
             // Counted until the after-event or the end of the tool scope, whichever comes first.

@@ -137,7 +137,7 @@ namespace Ixrovik.Benchmark.Services
                 agentId = context.AgentId.Value;
                 // The record sets Allowed to false and uses Guid.Empty for a null item. Store and
                 // coordinate version 1 are set only when the item has a database.
-                BenchmarkScopeStore.Write(() => store.AppendMutationAsync(agentId, new MutationRecord { AgentId = context.AgentId, Type = type, ItemId = item?.ID.Guid ?? Guid.Empty, CoordinateVersion = item?.Database == null ? (int?)null : 1, Store = item?.Database == null ? null : SitecoreStoreIdentity.FromDatabaseName(item.Database.Name), ItemPath = item?.Paths.FullPath, DestinationPath = destination, ChangedFields = changed?.Keys.ToList() ?? new System.Collections.Generic.List<string>(), ToolCallId = context.ToolCallId, ToolName = context.ToolName, Allowed = false, Reason = reason }));
+                BenchmarkScopeStore.Write(() => store.AppendMutationAsync(agentId, new MutationRecord { AgentId = context.AgentId, Type = type, ItemId = item?.ID.Guid ?? Guid.Empty, CoordinateVersion = item?.Database == null ? (int?)null : BenchmarkOwnedItemRef.CurrentCoordinateVersion, Store = item?.Database == null ? null : SitecoreStoreIdentity.FromDatabaseName(item.Database.Name), ItemPath = item?.Paths.FullPath, DestinationPath = destination, ChangedFields = changed?.Keys.ToList() ?? new System.Collections.Generic.List<string>(), ToolCallId = context.ToolCallId, ToolName = context.ToolName, Allowed = false, Reason = reason }));
             }
             throw new BenchmarkScopeViolationException(reason);
         }
