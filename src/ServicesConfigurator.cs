@@ -27,7 +27,7 @@ namespace Ixrovik.Benchmark
             services.AddSingleton(_ => new BenchmarkMigrationRunner(IxrovikConnectionStringResolver.GetConnectionString()));
             // The legacy store setting is passed as a delegate, so it is read each time the
             // resolver invokes it.
-            services.AddSingleton(_ => new BenchmarkCoordinateResolver(BenchmarkSitecoreContent.OwningStore, () => Settings.GetSetting("Ixrovik.Benchmark.LegacyStore", null)));
+            services.AddSingleton(_ => new BenchmarkCoordinateResolver(BenchmarkSitecoreContent.OwningStore, () => Settings.GetSetting(BenchmarkCoordinateResolver.LegacyStoreSetting, null)));
             services.AddSingleton<IBenchmarkOwnedContent, BenchmarkSitecoreContent>();
             services.AddSingleton<BenchmarkEnvironmentService>();
             services.AddSingleton<BenchmarkFixtureService>();

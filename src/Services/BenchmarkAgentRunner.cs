@@ -191,7 +191,7 @@ namespace Ixrovik.Benchmark.Services
         /// </summary>
         private async Task GrantAsync(AgentScope scope)
         {
-            if(!BoundaryRules.Qualified(scope)) throw new InvalidOperationException("Benchmark execution scope has no store-qualified root coordinates and cannot be resumed; recover the task instead.");
+            if(!BoundaryRules.Qualified(scope)) throw new InvalidOperationException(BoundaryRules.UnqualifiedScope);
             var roots=new[]{BenchmarkOwnedItemRef.Create(scope.ContentRootStore,scope.ContentRootId,null,0),BenchmarkOwnedItemRef.Create(scope.MediaRootStore,scope.MediaRootId,null,0)};
             using(new Sitecore.SecurityModel.SecurityDisabler()) environment.Grant(BenchmarkSitecoreContent.Item(roots[0])??throw new InvalidOperationException("Task content root is missing from its store."),BenchmarkSitecoreContent.Item(roots[1])??throw new InvalidOperationException("Task media root is missing from its store."));
             foreach(var root in roots) foreach(var op in new[]{"create","edit","delete"}) await allowances.RegisterSubtreeAllowanceAsync(scope.AgentId,root.Store,root.ItemId,null,op,environment.RunnerUser,"benchmark:"+scope.RunId);
@@ -329,7 +329,7 @@ namespace Ixrovik.Benchmark.Services
         private async Task RecordUnresolvedAsync(BenchmarkTaskResult task,string diagnostic)
         {
             TraceLogResolver.Resolve().Warn<BenchmarkAgentRunner>(diagnostic);
-            if(task.ErrorMessage!=null && task.ErrorMessage.Contains("benchmark-coordinates-unresolved")) return;
+            if(task.ErrorMessage!=null && task.ErrorMessage.Contains(BenchmarkUnresolvedCoordinatesException.Code)) return;
             task.ErrorMessage=task.ErrorMessage==null?diagnostic:diagnostic+" | "+task.ErrorMessage;
             await store.SetTaskErrorMessageAsync(task.TaskResultId,task.ErrorMessage);
         }
@@ -369,12 +369,12 @@ namespace Ixrovik.Benchmark.Services
             // Legacy coordinates declared by an operator are applied once, only while the task has
             // no coordinate version. Any unresolved-marker text is then removed from the error
             // message.
-            if(coord.Provenance=="operator-declared-legacy" && task.CoordinateVersion==null)
+            if(coord.Provenance==BenchmarkCoordinateProvenance.OperatorDeclared && task.CoordinateVersion==null)
             {
                 var scope=await store.GetScopeAsync(task.AgentId.Value);
                 // Everything up to the first " | " is dropped: "X | Y" becomes "Y", and a marker
                 // message with no separator becomes null.
-                coordinates.ApplyDeclaredStore(task,scope,coord); if(task.ErrorMessage!=null && task.ErrorMessage.StartsWith("benchmark-coordinates-unresolved",StringComparison.Ordinal)) { var i=task.ErrorMessage.IndexOf(" | ",StringComparison.Ordinal); task.ErrorMessage=i<0?null:task.ErrorMessage.Substring(i+3); } await store.UpsertTaskResultAsync(task); if(scope?.CoordinateVersion!=null) await store.UpsertScopeAsync(scope);
+                coordinates.ApplyDeclaredStore(task,scope,coord); if(task.ErrorMessage!=null && task.ErrorMessage.StartsWith(BenchmarkUnresolvedCoordinatesException.Code,StringComparison.Ordinal)) { var i=task.ErrorMessage.IndexOf(" | ",StringComparison.Ordinal); task.ErrorMessage=i<0?null:task.ErrorMessage.Substring(i+3); } await store.UpsertTaskResultAsync(task); if(scope?.CoordinateVersion!=null) await store.UpsertScopeAsync(scope);
             }
             // No baseline means the agent never started, so the copy is simply deleted.
             if(task.BaselineJson==null) { await CleanIncompleteCopyAsync(task); return true; }

@@ -52,7 +52,7 @@ namespace Ixrovik.Benchmark.Services
             task.CoordinateVersion = scope.CoordinateVersion = BenchmarkOwnedItemRef.CurrentCoordinateVersion;
             task.ContentRootStore = scope.ContentRootStore = ServedStore;
             task.MediaRootStore = scope.MediaRootStore = ServedStore;
-            task.CoordinateProvenance = scope.CoordinateProvenance = "recorded";
+            task.CoordinateProvenance = scope.CoordinateProvenance = BenchmarkCoordinateProvenance.Recorded;
             // Records the two roots as the first owned set. A later call to RecordOwnedItems
             // replaces the whole set and must list both roots again.
             RecordOwnedItems(task, new[]
@@ -108,7 +108,7 @@ namespace Ixrovik.Benchmark.Services
                 // fields.
                 var foreign = owned.FirstOrDefault(r => !BenchmarkStoreIdentity.Same(r.Store, ServedStore));
                 if (foreign != null) throw NotServed(task, foreign.Store);
-                return new BenchmarkTaskCoordinates(content, media, owned, task.CoordinateProvenance ?? "recorded");
+                return new BenchmarkTaskCoordinates(content, media, owned, task.CoordinateProvenance ?? BenchmarkCoordinateProvenance.Recorded);
             }
 
             if (task.CoordinateVersion != null)
@@ -131,7 +131,7 @@ namespace Ixrovik.Benchmark.Services
                 task.ContentRootId == null ? null : BenchmarkOwnedItemRef.Create(declared, task.ContentRootId.Value, null, 0),
                 task.MediaRootId == null ? null : BenchmarkOwnedItemRef.Create(declared, task.MediaRootId.Value, null, 0),
                 ids.Where(id => id != Guid.Empty).Distinct().Select(id => BenchmarkOwnedItemRef.Create(declared, id, null, 0)),
-                "operator-declared-legacy");
+                BenchmarkCoordinateProvenance.OperatorDeclared);
         }
 
         /// <summary>True only when the task's coordinates resolve in this store.</summary>
@@ -153,7 +153,7 @@ namespace Ixrovik.Benchmark.Services
             // Acts only on a task that is still legacy and on coordinates from the legacy path of
             // Resolve. Otherwise it returns false and changes nothing.
             if (task == null || coordinates == null || task.CoordinateVersion != null
-                || coordinates.Provenance != "operator-declared-legacy") return false;
+                || coordinates.Provenance != BenchmarkCoordinateProvenance.OperatorDeclared) return false;
             // A scope that belongs to another agent, or is already versioned, is left alone, but
             // the task is still backfilled.
             if (scope != null && (scope.AgentId != task.AgentId || scope.CoordinateVersion != null)) scope = null;
@@ -164,7 +164,7 @@ namespace Ixrovik.Benchmark.Services
             task.OwnedItemRefsJson = BenchmarkOwnedItemRef.Serialize(coordinates.OwnedItems);
             // The provenance stays legacy-declared, so Resolve keeps reporting it and
             // ScopeMismatch still accepts this task's scope if that scope was not backfilled.
-            task.CoordinateProvenance = "operator-declared-legacy";
+            task.CoordinateProvenance = BenchmarkCoordinateProvenance.OperatorDeclared;
             // The scope gets the store only when both roots exist and its IDs equal them. True is
             // returned either way, because the task itself was changed.
             if (scope != null && coordinates.ContentRoot != null && coordinates.MediaRoot != null
@@ -173,7 +173,7 @@ namespace Ixrovik.Benchmark.Services
                 scope.CoordinateVersion = BenchmarkOwnedItemRef.CurrentCoordinateVersion;
                 scope.ContentRootStore = coordinates.ContentRoot.Store;
                 scope.MediaRootStore = coordinates.MediaRoot.Store;
-                scope.CoordinateProvenance = "operator-declared-legacy";
+                scope.CoordinateProvenance = BenchmarkCoordinateProvenance.OperatorDeclared;
             }
             return true;
         }
@@ -187,7 +187,7 @@ namespace Ixrovik.Benchmark.Services
             if (scope == null || coordinates == null) return null;
             if (scope.CoordinateVersion == null)
                 // A legacy scope is consistent only with an equally legacy task.
-                return coordinates.Provenance == "operator-declared-legacy" ? null : "The task is store-qualified but its scope is not.";
+                return coordinates.Provenance == BenchmarkCoordinateProvenance.OperatorDeclared ? null : "The task is store-qualified but its scope is not.";
             if (scope.CoordinateVersion != BenchmarkOwnedItemRef.CurrentCoordinateVersion) return "The scope uses an unsupported coordinate version.";
             // A root absent from the coordinates is not compared, so a task with only a media root
             // is checked on the media side only.
@@ -233,7 +233,7 @@ namespace Ixrovik.Benchmark.Services
         /// through unchanged.
         /// </summary>
         private static string Strip(string message)
-            => message != null && message.StartsWith("benchmark-coordinates-unresolved: ", StringComparison.Ordinal)
-                ? message.Substring("benchmark-coordinates-unresolved".Length + 2) : message;
+            => message != null && message.StartsWith(BenchmarkUnresolvedCoordinatesException.Code + ": ", StringComparison.Ordinal)
+                ? message.Substring(BenchmarkUnresolvedCoordinatesException.Code.Length + 2) : message;
     }
 }

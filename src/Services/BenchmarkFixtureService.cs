@@ -101,7 +101,7 @@ namespace Ixrovik.Benchmark.Services
     public (Item Content, Item Media, System.Collections.Generic.Dictionary<System.Guid, System.Guid> Map, System.Collections.Generic.List<BenchmarkOwnedItemRef> Owned) Copy(BenchmarkRun run, BenchmarkTaskDefinition task, AgentScope scope)
     {
       // Both the qualified scope and master-only stores are checked before anything is created.
-      if (!BoundaryRules.Qualified(scope)) throw new System.InvalidOperationException("Benchmark execution scope has no store-qualified root coordinates and cannot be resumed; recover the task instead.");
+      if (!BoundaryRules.Qualified(scope)) throw new System.InvalidOperationException(BoundaryRules.UnqualifiedScope);
       if (BenchmarkSitecoreContent.Database(scope.ContentRootStore).Name != Master.Name || BenchmarkSitecoreContent.Database(scope.MediaRootStore).Name != Master.Name) throw new System.InvalidOperationException("Task copies can only be created in the benchmark's own store.");
       // Per-run folders use the run ID in "N" format, 32 hex digits with no hyphens; the second
       // argument is true only for the media side.
