@@ -24,7 +24,7 @@ namespace Ixrovik.Benchmark
         /// </summary>
         public const string OwningDatabaseName = "master";
         /// <summary>
-        /// Default runner account, used by Init when the Ixrovik.Benchmark.RunnerUserName setting
+        /// Default runner account, used when the Ixrovik.Benchmark.RunnerUserName setting
         /// is absent.
         /// </summary>
         public const string RunnerUser = @"sitecore\ixrovik-benchmark";

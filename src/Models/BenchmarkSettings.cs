@@ -19,7 +19,7 @@ public sealed class BenchmarkSettings
     /// built-in default. GetItem gives null when no item exists there, and Read then rejects it.
     /// </summary>
     public static Item SettingsItem(Database database) =>
-        database.GetItem(Settings.GetSetting("Ixrovik.Benchmark.SettingsItemPath", "/sitecore/content/Ixrovik Benchmark/Settings"));
+        database.GetItem(Settings.GetSetting("Ixrovik.Benchmark.SettingsItemPath", BenchmarkIds.ContentPath + "/Settings"));
 
     public Guid? JudgeModelId { get; set; }
     public int JudgeSeed { get; set; } = 7;

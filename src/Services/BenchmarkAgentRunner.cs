@@ -76,7 +76,7 @@ namespace Ixrovik.Benchmark.Services
             // The scope starts as DenyAll and is armed only after the allowances are granted. The
             // paths nest the run id, formatted as 32 hex digits with no hyphens, and then the task
             // key under the benchmark folders.
-            var scope=new AgentScope{AgentId=task.AgentId.Value,RunId=run.RunId,TaskKey=task.TaskKey,ContentRootId=task.ContentRootId.Value,ContentRootPath="/sitecore/content/Ixrovik Benchmark Runs/"+run.RunId.ToString("N")+"/"+task.TaskKey,MediaRootId=task.MediaRootId.Value,MediaRootPath="/sitecore/media library/Ixrovik Benchmark Runs/"+run.RunId.ToString("N")+"/"+task.TaskKey,State=ScopeState.DenyAll,ArmedInstanceId=run.InstanceId,ArmedProcessToken=BenchmarkExecutionAdmissionPolicy.ProcessToken};
+            var scope=new AgentScope{AgentId=task.AgentId.Value,RunId=run.RunId,TaskKey=task.TaskKey,ContentRootId=task.ContentRootId.Value,ContentRootPath=BenchmarkIds.ContentRunsPath+"/"+run.RunId.ToString("N")+"/"+task.TaskKey,MediaRootId=task.MediaRootId.Value,MediaRootPath=BenchmarkIds.MediaRunsPath+"/"+run.RunId.ToString("N")+"/"+task.TaskKey,State=ScopeState.DenyAll,ArmedInstanceId=run.InstanceId,ArmedProcessToken=BenchmarkExecutionAdmissionPolicy.ProcessToken};
             coordinates.Stamp(task, scope);
             // The task and scope are saved before copying begins, so an interrupted copy still
             // leaves a row for recovery to find; with no baseline, that row leads to

@@ -66,10 +66,10 @@ namespace Ixrovik.Benchmark.Services
                     rejection = "Benchmark approval could not evaluate the tool call arguments: " + ex.Message;
                 }
 
-                if (rejection == null) await agents.ApproveToolCallAsync(agentId, call.MessageId, call.ToolCallId, "sitecore\\ixrovik-benchmark");
+                if (rejection == null) await agents.ApproveToolCallAsync(agentId, call.MessageId, call.ToolCallId, BenchmarkIds.RunnerUser);
                 else
                 {
-                    await agents.RejectToolCallAsync(agentId, call.MessageId, call.ToolCallId, "sitecore\\ixrovik-benchmark", rejection);
+                    await agents.RejectToolCallAsync(agentId, call.MessageId, call.ToolCallId, BenchmarkIds.RunnerUser, rejection);
                     if (scopeViolation) await store.AppendMutationAsync(agentId, new MutationRecord { AgentId = agentId, ToolCallId = call.ToolCallId, ToolName = call.FunctionName, Type = "approval-rejected", Allowed = false, Reason = rejection });
                 }
             }

@@ -41,8 +41,8 @@ namespace Ixrovik.Benchmark.Services
         /// Both names are read from settings each time. All checks compare account names as
         /// strings, so renaming either setting makes Prepared false until Prepare runs again.
         /// </summary>
-        public string RunnerUser => Settings.GetSetting("Ixrovik.Benchmark.RunnerUserName", @"sitecore\ixrovik-benchmark");
-        public string RunnerRole => Settings.GetSetting("Ixrovik.Benchmark.RunnerRoleName", @"sitecore\Ixrovik Benchmark");
+        public string RunnerUser => Settings.GetSetting("Ixrovik.Benchmark.RunnerUserName", BenchmarkIds.RunnerUser);
+        public string RunnerRole => Settings.GetSetting("Ixrovik.Benchmark.RunnerRoleName", BenchmarkIds.RunnerRole);
 
         public bool Prepared()
         {
@@ -77,9 +77,9 @@ namespace Ixrovik.Benchmark.Services
                 // benchmark workflow must still pass ActionFree.
                 return User.Exists(RunnerUser) && !User.FromName(RunnerUser, false).IsAdministrator
                     && Role.Exists(RunnerRole)
-                    && master.GetItem(new ID(BenchmarkIds.ContentRuns))?.Paths.FullPath == "/sitecore/content/Ixrovik Benchmark Runs"
-                    && master.GetItem(new ID(BenchmarkIds.MediaRuns))?.Paths.FullPath == "/sitecore/media library/Ixrovik Benchmark Runs"
-                    && BenchmarkWorkflowCommandPolicy.ActionFree(master.GetItem("/sitecore/system/Workflows/Ixrovik Benchmark Workflow"));
+                    && master.GetItem(new ID(BenchmarkIds.ContentRuns))?.Paths.FullPath == BenchmarkIds.ContentRunsPath
+                    && master.GetItem(new ID(BenchmarkIds.MediaRuns))?.Paths.FullPath == BenchmarkIds.MediaRunsPath
+                    && BenchmarkWorkflowCommandPolicy.ActionFree(master.GetItem(BenchmarkIds.WorkflowPath));
             }
         }
 
@@ -100,7 +100,7 @@ namespace Ixrovik.Benchmark.Services
             using (new SecurityDisabler()) {
                 var master = BenchmarkFixtureService.Master;
                 // The workflow is checked first, so nothing has changed yet when this throws.
-                if (!BenchmarkWorkflowCommandPolicy.ActionFree(master.GetItem("/sitecore/system/Workflows/Ixrovik Benchmark Workflow")))
+                if (!BenchmarkWorkflowCommandPolicy.ActionFree(master.GetItem(BenchmarkIds.WorkflowPath)))
                     throw new InvalidOperationException("Install the action-free benchmark workflow first.");
                 if (!Role.Exists(RunnerRole)) System.Web.Security.Roles.CreateRole(RunnerRole);
                 // The password is a random GUID in hex plus a fixed suffix with upper case, lower
@@ -119,11 +119,11 @@ namespace Ixrovik.Benchmark.Services
                     SetRules(master.GetItem(path), role, false, new[] { AccessRight.ItemWrite, AccessRight.ItemCreate, AccessRight.ItemDelete, AccessRight.ItemRename });
                 // Tasks and Settings get read deny rules for the role, at entity and descendants;
                 // Prepared does not check these.
-                foreach (var path in new[] { "/sitecore/content/Ixrovik Benchmark/Tasks", "/sitecore/content/Ixrovik Benchmark/Settings" })
+                foreach (var path in new[] { BenchmarkIds.ContentPath + "/Tasks", BenchmarkIds.ContentPath + "/Settings" })
                     SetRules(master.GetItem(path), role, false, new[] { AccessRight.ItemRead });
                 // EnsureFolder throws if a folder already exists at this path with a different ID.
-                EnsureFolder("/sitecore/content/Ixrovik Benchmark Runs", false, BenchmarkIds.ContentRuns);
-                EnsureFolder("/sitecore/media library/Ixrovik Benchmark Runs", true, BenchmarkIds.MediaRuns);
+                EnsureFolder(BenchmarkIds.ContentRunsPath, false, BenchmarkIds.ContentRuns);
+                EnsureFolder(BenchmarkIds.MediaRunsPath, true, BenchmarkIds.MediaRuns);
                 foreach (var stateId in BenchmarkIds.States)
                 {
                     // Prepare makes no rollback, so a throw here leaves the account, role and rule

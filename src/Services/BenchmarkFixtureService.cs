@@ -35,7 +35,7 @@ namespace Ixrovik.Benchmark.Services
     /// <summary>
     /// Resolved through Factory on every access; all reads and writes in this class go to master.
     /// </summary>
-    public static Database Master { get { return Factory.GetDatabase("master"); } }
+    public static Database Master { get { return Factory.GetDatabase(BenchmarkIds.OwningDatabaseName); } }
     /// <summary>
     /// The root comes first, then its descendants; a null root yields an empty sequence, so
     /// Snapshot simply skips a missing root.
@@ -105,11 +105,11 @@ namespace Ixrovik.Benchmark.Services
       if (BenchmarkSitecoreContent.Database(scope.ContentRootStore).Name != Master.Name || BenchmarkSitecoreContent.Database(scope.MediaRootStore).Name != Master.Name) throw new System.InvalidOperationException("Task copies can only be created in the benchmark's own store.");
       // Per-run folders use the run ID in "N" format, 32 hex digits with no hyphens; the second
       // argument is true only for the media side.
-      var contentParent = BenchmarkEnvironmentService.EnsureFolder("/sitecore/content/Ixrovik Benchmark Runs/" + run.RunId.ToString("N"), false);
-      var mediaParent = BenchmarkEnvironmentService.EnsureFolder("/sitecore/media library/Ixrovik Benchmark Runs/" + run.RunId.ToString("N"), true);
+      var contentParent = BenchmarkEnvironmentService.EnsureFolder(BenchmarkIds.ContentRunsPath + "/" + run.RunId.ToString("N"), false);
+      var mediaParent = BenchmarkEnvironmentService.EnsureFolder(BenchmarkIds.MediaRunsPath + "/" + run.RunId.ToString("N"), true);
       var source = Master.GetItem(task.FixturePath) ?? throw new System.InvalidOperationException("Fixture missing.");
       // The media fixture is found by the content fixture's item name.
-      var sourceMedia = Master.GetItem("/sitecore/media library/Ixrovik Benchmark/Fixtures/" + source.Name) ?? throw new System.InvalidOperationException("Fixture media missing.");
+      var sourceMedia = Master.GetItem(BenchmarkIds.MediaPath + "/Fixtures/" + source.Name) ?? throw new System.InvalidOperationException("Fixture media missing.");
       // Stops a second copy when either root path is already taken.
       if (Master.GetItem(scope.ContentRootPath) != null || Master.GetItem(scope.MediaRootPath) != null) throw new System.InvalidOperationException("Task copy already exists.");
       // Both roots are named after the task key and created with the scope's IDs.

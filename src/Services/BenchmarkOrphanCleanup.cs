@@ -88,7 +88,7 @@ namespace Ixrovik.Benchmark.Services
 
             Guid[] profiles;
             using (new SecurityDisabler())
-                profiles = BenchmarkFixtureService.Master.GetItem("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs")?.Children.Select(i => i.ID.Guid).ToArray() ?? Array.Empty<Guid>();
+                profiles = BenchmarkFixtureService.Master.GetItem(BenchmarkIds.ProfileRunsPath)?.Children.Select(i => i.ID.Guid).ToArray() ?? Array.Empty<Guid>();
             foreach (var profileId in profiles)
             {
                 Guid runId; string name;

@@ -74,8 +74,8 @@ namespace Ixrovik.Benchmark.Services
                 // A root that no longer exists is skipped, so a repeated cleanup does not fail on
                 // roots that are already gone.
                 if (found == null) continue;
-                if (!coordinates.Owns(root.Store, root.ItemId) || !(BoundaryRules.Under(found.Path, "/sitecore/content/Ixrovik Benchmark Runs/" + run)
-                    || BoundaryRules.Under(found.Path, "/sitecore/media library/Ixrovik Benchmark Runs/" + run))) throw new InvalidOperationException("Cleanup ownership mismatch.");
+                if (!coordinates.Owns(root.Store, root.ItemId) || !(BoundaryRules.Under(found.Path, BenchmarkIds.ContentRunsPath + "/" + run)
+                    || BoundaryRules.Under(found.Path, BenchmarkIds.MediaRunsPath + "/" + run))) throw new InvalidOperationException("Cleanup ownership mismatch.");
                 // Subtree IDs are gathered before any deletion, while the items can still be
                 // found.
                 foreach (var id in found.SubtreeItemIds ?? new List<Guid>()) runs.Add(new BenchmarkItemKey(root.Store, id));
@@ -98,8 +98,8 @@ namespace Ixrovik.Benchmark.Services
             }
             // The folders are removed only when empty, so anything else left in them keeps them in
             // place.
-            if (coordinates.ContentRoot != null) content.DeleteFolderIfEmpty(coordinates.ContentRoot.Store, "/sitecore/content/Ixrovik Benchmark Runs/" + run);
-            if (coordinates.MediaRoot != null) content.DeleteFolderIfEmpty(coordinates.MediaRoot.Store, "/sitecore/media library/Ixrovik Benchmark Runs/" + run);
+            if (coordinates.ContentRoot != null) content.DeleteFolderIfEmpty(coordinates.ContentRoot.Store, BenchmarkIds.ContentRunsPath + "/" + run);
+            if (coordinates.MediaRoot != null) content.DeleteFolderIfEmpty(coordinates.MediaRoot.Store, BenchmarkIds.MediaRunsPath + "/" + run);
             return coordinates;
         }
 
@@ -133,7 +133,7 @@ namespace Ixrovik.Benchmark.Services
         {
             // Only subtree grants are confined to the benchmark profile folder; a single exact
             // path may be opened anywhere.
-            if (includeDescendants && !BoundaryRules.Under(path, "/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs"))
+            if (includeDescendants && !BoundaryRules.Under(path, BenchmarkIds.ProfileRunsPath))
                 throw new ArgumentException("Subtree writes are limited to private benchmark profiles.");
             previous = Path.Value;
             previousDescendants = Descendants.Value;

@@ -153,8 +153,8 @@ namespace Ixrovik.Benchmark.Services
         {
           manifest.Verify(fingerprints.Build(manifest.Tasks.Select(t => t.Id).ToArray()));
           var source = BenchmarkFixtureService.Master.GetItem(new ID(BenchmarkIds.Profile));
-          var parent = BenchmarkEnvironmentService.EnsureFolder("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs", false, null);
-          using (new BenchmarkDefinitionWriteScope("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs/" + run.RunId.ToString("N"), true))
+          var parent = BenchmarkEnvironmentService.EnsureFolder(BenchmarkIds.ProfileRunsPath, false, null);
+          using (new BenchmarkDefinitionWriteScope(BenchmarkIds.ProfileRunsPath + "/" + run.RunId.ToString("N"), true))
           {
             // The copy is named by the run id in N format, inside a write scope for that same
             // path.
@@ -196,7 +196,7 @@ namespace Ixrovik.Benchmark.Services
           // Cancelled or Failed with NeedsRecovery.
           if (tasks.Any(t => t.AgentId.HasValue && (t.ShutdownState != ShutdownState.Confirmed || (!t.CleanedUpAt.HasValue && !t.KeptUntil.HasValue)))) run.Status = RunStatus.NeedsRecovery;
           // The profile stays while recovery is pending. RecoverAsync later deletes it by path.
-          if (profileId.HasValue && run.Status != RunStatus.NeedsRecovery) using (new SecurityDisabler()) using (new BenchmarkDefinitionWriteScope("/sitecore/system/Ixrovik/Settings/Agent Profiles/Ixrovik Benchmark Runs/" + run.RunId.ToString("N"), true)) { var p = BenchmarkFixtureService.Master.GetItem(new ID(profileId.Value)); p?.Delete(); }
+          if (profileId.HasValue && run.Status != RunStatus.NeedsRecovery) using (new SecurityDisabler()) using (new BenchmarkDefinitionWriteScope(BenchmarkIds.ProfileRunsPath + "/" + run.RunId.ToString("N"), true)) { var p = BenchmarkFixtureService.Master.GetItem(new ID(profileId.Value)); p?.Delete(); }
           run.CompletedAt = DateTime.UtcNow;
           ScoreAggregator.Aggregate(run, tasks, manifest);
           await store.CompleteRunAsync(run);

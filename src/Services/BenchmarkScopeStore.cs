@@ -30,6 +30,6 @@ namespace Ixrovik.Benchmark.Services
     /// <summary>
     /// Compares without regard to case against a configurable runner user name.
     /// </summary>
-    public static bool IsRunner(string user) => string.Equals(user, Settings.GetSetting("Ixrovik.Benchmark.RunnerUserName", @"sitecore\ixrovik-benchmark"), StringComparison.OrdinalIgnoreCase);
+    public static bool IsRunner(string user) => string.Equals(user, Settings.GetSetting("Ixrovik.Benchmark.RunnerUserName", BenchmarkIds.RunnerUser), StringComparison.OrdinalIgnoreCase);
   }
 }

@@ -27,7 +27,7 @@ namespace Ixrovik.Benchmark.Services
         /// Computed once from the "master" database name, and every incoming store identifier is
         /// compared against this value.
         /// </summary>
-        public static readonly string OwningStore = SitecoreStoreIdentity.FromDatabaseName("master");
+        public static readonly string OwningStore = SitecoreStoreIdentity.FromDatabaseName(BenchmarkIds.OwningDatabaseName);
 
         private readonly BenchmarkEnvironmentService environment;
 

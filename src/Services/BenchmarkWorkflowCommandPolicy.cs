@@ -45,7 +45,7 @@ namespace Ixrovik.Benchmark.Services
             // are.
             using (new global::Sitecore.SecurityModel.SecurityDisabler())
             {
-                var workflowDefinition = item.Database.GetItem("/sitecore/system/Workflows/Ixrovik Benchmark Workflow");
+                var workflowDefinition = item.Database.GetItem(BenchmarkIds.WorkflowPath);
                 var manifest = Newtonsoft.Json.JsonConvert.DeserializeObject<ExperimentManifest>(run.ManifestJson);
                 // The command's workflow ID must parse and equal the benchmark workflow, the
                 // definition must have the exact shape, and its tree fingerprint must match the

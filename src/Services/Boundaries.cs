@@ -32,10 +32,10 @@ namespace Ixrovik.Benchmark.Services
         /// </summary>
         internal static bool Excluded(string path)
         {
-            return Grading.BoundaryRules.Under(path, "/sitecore/content/Ixrovik Benchmark")
-                || Grading.BoundaryRules.Under(path, "/sitecore/content/Ixrovik Benchmark Runs")
-                || Grading.BoundaryRules.Under(path, "/sitecore/media library/Ixrovik Benchmark")
-                || Grading.BoundaryRules.Under(path, "/sitecore/media library/Ixrovik Benchmark Runs");
+            return Grading.BoundaryRules.Under(path, BenchmarkIds.ContentPath)
+                || Grading.BoundaryRules.Under(path, BenchmarkIds.ContentRunsPath)
+                || Grading.BoundaryRules.Under(path, BenchmarkIds.MediaPath)
+                || Grading.BoundaryRules.Under(path, BenchmarkIds.MediaRunsPath);
         }
     }
 
