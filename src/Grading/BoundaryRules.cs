@@ -78,11 +78,11 @@ namespace Ixrovik.Benchmark.Grading
                 if (tool != "execute-workflow-command" && tool != "add-version" && tool != "create-item" && tool != "copy-item") return "Workflow fields may only change through workflow commands, versioning or item creation.";
                 // A workflow state value must equal one of the supplied states, and either
                 // workflow field must equal workflowId.
-                IEnumerable<string> foreign = field.Key == "__Workflow state" ? states : new[] { workflowId };
+                IEnumerable<string> permitted = field.Key == "__Workflow state" ? states : new[] { workflowId };
                 // Values are compared as parsed GUIDs, so braces and case do not matter. An empty
                 // value, which clears the field, is always accepted, and a value that is not a
                 // GUID never matches.
-                if (!string.IsNullOrEmpty(field.Value) && !foreign.Any(x => Guid.TryParse(x, out Guid a) && Guid.TryParse(field.Value, out Guid b) && a == b)) return "Foreign workflow or state is forbidden.";
+                if (!string.IsNullOrEmpty(field.Value) && !permitted.Any(x => Guid.TryParse(x, out Guid a) && Guid.TryParse(field.Value, out Guid b) && a == b)) return "Foreign workflow or state is forbidden.";
             }
             return null;
         }

@@ -358,14 +358,14 @@ namespace Ixrovik.Benchmark.Services
         public async Task<bool> RecoverAsync(BenchmarkRun run,BenchmarkTaskResult task,BenchmarkSettings settings)
         {
             if(task.KeptUntil>DateTime.UtcNow) return true;
-            BenchmarkTaskCoordinates coord; string reason; var declared=coordinates.TryResolve(task,out coord,out reason);
+            BenchmarkTaskCoordinates coord; string reason; var resolved=coordinates.TryResolve(task,out coord,out reason);
             // When shutdown is already confirmed, an unresolved task is recorded without asking
             // for a lease; in other cases a lease must come first.
-            if(!declared && task.ShutdownState==ShutdownState.Confirmed) { await RecordUnresolvedAsync(task,reason); return false; }
+            if(!resolved && task.ShutdownState==ShutdownState.Confirmed) { await RecordUnresolvedAsync(task,reason); return false; }
             using(var lease=await shutdown.ConfirmAsync(task))
             {
             if(lease==null) return false;
-            if(!declared) { await RecordUnresolvedAsync(task,reason); return false; }
+            if(!resolved) { await RecordUnresolvedAsync(task,reason); return false; }
             // Legacy coordinates declared by an operator are applied once, only while the task has
             // no coordinate version. Any unresolved-marker text is then removed from the error
             // message.

@@ -47,10 +47,10 @@ namespace Ixrovik.Benchmark.Services
                         // Without a qualified scope no database is opened, so both paths reach the
                         // decider as null.
                         var database = BoundaryRules.Qualified(scope) ? BenchmarkSitecoreContent.Database(scope.MediaRootStore) : null;
-                        Guid id = Guid.Empty, targetId = Guid.Empty;
+                        Guid sourceId = Guid.Empty, targetId = Guid.Empty;
                         // An ID that is missing, is not a GUID or names no item also yields a null
                         // path.
-                        Item source = database != null && Guid.TryParse((string)arguments["mediaItemId"], out id) ? database.GetItem(new ID(id)) : null;
+                        Item source = database != null && Guid.TryParse((string)arguments["mediaItemId"], out sourceId) ? database.GetItem(new ID(sourceId)) : null;
                         Item target = database != null && Guid.TryParse((string)arguments["targetFolderId"], out targetId) ? database.GetItem(new ID(targetId)) : null;
                         rejection = ApprovalScopeDecider.Decide(
                             call.FunctionName,

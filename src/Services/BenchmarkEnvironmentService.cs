@@ -143,17 +143,17 @@ namespace Ixrovik.Benchmark.Services
                 {
                     throw new InvalidOperationException("Initialize Ixrovik settings before preparing the benchmark.");
                 }
-                var ai = root.Children["Ai Quotas"];
-                if (ai == null) {
+                var quotas = root.Children["Ai Quotas"];
+                if (quotas == null) {
                     var folderTemplate = master.GetItem("/sitecore/templates/Ixrovik/AI Infrastructure/Ai Quotas") ?? throw new InvalidOperationException("AI quotas template missing.");
-                    ai = root.Add("Ai Quotas", new TemplateID(folderTemplate.ID));
+                    quotas = root.Add("Ai Quotas", new TemplateID(folderTemplate.ID));
                 }
                 // The quota is found by name under Ai Quotas and created only if missing; its
                 // fields are overwritten on every run.
-                var quota = ai.Children.FirstOrDefault(i => i.Name == "Ixrovik Benchmark");
+                var quota = quotas.Children.FirstOrDefault(i => i.Name == "Ixrovik Benchmark");
                 if (quota == null) {
                     var quotaTemplate = master.GetItem("/sitecore/templates/Ixrovik/AI Infrastructure/Ai Quota") ?? throw new InvalidOperationException("AI quota template missing.");
-                    quota = ai.Add("Ixrovik Benchmark", new TemplateID(quotaTemplate.ID));
+                    quota = quotas.Add("Ixrovik Benchmark", new TemplateID(quotaTemplate.ID));
                 }
                 quota.Editing.BeginEdit();
                 quota["Roles"] = RunnerRole; quota["__Sortorder"] = "-1000";

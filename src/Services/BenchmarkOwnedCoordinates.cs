@@ -64,7 +64,7 @@ namespace Ixrovik.Benchmark.Services
             var run = persisted.RunId.ToString("N");
             // Starts with every owned item key. The subtree IDs of each root are added below, and
             // the set later decides which recycle-bin entries are purged.
-            var runs = new HashSet<BenchmarkItemKey>(coordinates.OwnedItems.Select(r => r.Key));
+            var ownedKeys = new HashSet<BenchmarkItemKey>(coordinates.OwnedItems.Select(r => r.Key));
             var roots = new List<BenchmarkOwnedItemRef>();
             // Resolve, verify ownership and enumerate every recorded root before a
             // destructive step, so a bad root aborts cleanup with nothing deleted.
@@ -78,7 +78,7 @@ namespace Ixrovik.Benchmark.Services
                     || BoundaryRules.Under(found.Path, BenchmarkIds.MediaRunsPath + "/" + run))) throw new InvalidOperationException("Cleanup ownership mismatch.");
                 // Subtree IDs are gathered before any deletion, while the items can still be
                 // found.
-                foreach (var id in found.SubtreeItemIds ?? new List<Guid>()) runs.Add(new BenchmarkItemKey(root.Store, id));
+                foreach (var id in found.SubtreeItemIds ?? new List<Guid>()) ownedKeys.Add(new BenchmarkItemKey(root.Store, id));
                 roots.Add(root);
             }
             // Only roots that were found and verified are deleted.
@@ -93,7 +93,7 @@ namespace Ixrovik.Benchmark.Services
                 // Only entries of this task's owned items and subtrees, or from under its
                 // scope roots, are this benchmark's to purge.
                 foreach (var entry in content.RecycleBin(store) ?? new List<BenchmarkRecycledEntry>())
-                    if (runs.Contains(new BenchmarkItemKey(store, entry.ItemId)) || protectedPaths.Any(p => BoundaryRules.Under(entry.OriginalLocation, p)))
+                    if (ownedKeys.Contains(new BenchmarkItemKey(store, entry.ItemId)) || protectedPaths.Any(p => BoundaryRules.Under(entry.OriginalLocation, p)))
                         content.PurgeRecycled(store, entry.ArchivalId);
             }
             // The folders are removed only when empty, so anything else left in them keeps them in
