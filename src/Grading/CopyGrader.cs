@@ -153,8 +153,7 @@ namespace Ixrovik.Benchmark.Grading
                     {
                         // Attributes in each element are sorted by name with ordinal comparison,
                         // so reordered attributes compare equal while whitespace is kept.
-                        System.Collections.Generic.List<XAttribute> sorted = element.Attributes().OrderBy(a => a.Name.ToString(), StringComparer.Ordinal).ToList();
-                        element.ReplaceAttributes(sorted);
+                        element.ReplaceAttributes(element.Attributes().OrderBy(a => a.Name.ToString(), StringComparer.Ordinal).ToList());
                     }
                     return document.ToString(SaveOptions.DisableFormatting);
                 }

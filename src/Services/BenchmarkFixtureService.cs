@@ -217,8 +217,7 @@ namespace Ixrovik.Benchmark.Services
       // depends on.
       foreach (Item child in source.Children) child.CopyTo(copy, child.Name);
       // Read again so the returned item reflects every edit above.
-      Item result = Master.GetItem(copy.ID);
-      return result;
+      return Master.GetItem(copy.ID);
     }
     /// <summary>
     /// Either root is null when its resolved coordinate is null.

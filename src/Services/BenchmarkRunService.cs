@@ -196,7 +196,7 @@ namespace Ixrovik.Benchmark.Services
           // Cancelled or Failed with NeedsRecovery.
           if (tasks.Any(t => t.AgentId.HasValue && (t.ShutdownState != ShutdownState.Confirmed || (!t.CleanedUpAt.HasValue && !t.KeptUntil.HasValue)))) run.Status = RunStatus.NeedsRecovery;
           // The profile stays while recovery is pending. RecoverAsync later deletes it by path.
-          if (profileId.HasValue && run.Status != RunStatus.NeedsRecovery) using (new SecurityDisabler()) using (new BenchmarkDefinitionWriteScope(BenchmarkIds.ProfileRunsPath + "/" + run.RunId.ToString("N"), true)) { var p = BenchmarkFixtureService.Master.GetItem(new ID(profileId.Value)); p?.Delete(); }
+          if (profileId.HasValue && run.Status != RunStatus.NeedsRecovery) using (new SecurityDisabler()) using (new BenchmarkDefinitionWriteScope(BenchmarkIds.ProfileRunsPath + "/" + run.RunId.ToString("N"), true)) BenchmarkFixtureService.Master.GetItem(new ID(profileId.Value))?.Delete();
           run.CompletedAt = DateTime.UtcNow;
           ScoreAggregator.Aggregate(run, tasks, manifest);
           await store.CompleteRunAsync(run);
